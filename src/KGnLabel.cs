@@ -235,7 +235,9 @@ namespace KGnLabelBD
 
         public object AS_DataRequest(string ProviderName, object Data)
         {
-            object[] dataParams;
+            object[] dataParams = null;
+            try
+            {
             // A non-DBNull value must already be an object[]. Anything else fails the cast and
             // reaches the general catch as a COMException.
             if (Data is System.DBNull == false)
@@ -247,8 +249,6 @@ namespace KGnLabelBD
                 dataParams[0] = "";
             }
 
-            try
-            {
                 return com.AS_DataRequest(ProviderName, dataParams);
             }
             catch (FaultException ex)
