@@ -64,6 +64,20 @@ public class KGnLabelTests : IDisposable
         return table;
     }
 
+    /// <summary>
+    /// A packet of one programas row, as AS_ApplyUpdates takes it.
+    /// </summary>
+    static string Delta(string codigo, string ruta)
+    {
+        DataTable delta = new DataTable("programas");
+        delta.Columns.Add("codigo");
+        delta.Columns.Add("ruta");
+        delta.Rows.Add(codigo, ruta);
+        StringWriter writer = new StringWriter();
+        delta.WriteXml(writer, XmlWriteMode.WriteSchema);
+        return writer.ToString();
+    }
+
     DataTable Sql(params object[] sqlAndValues)
     {
         object dataOUT;
@@ -113,14 +127,8 @@ public class KGnLabelTests : IDisposable
     public void WritesToAProvider()
     {
         Login();
-        DataTable delta = new DataTable("programas");
-        delta.Columns.Add("codigo");
-        delta.Columns.Add("ruta");
-        delta.Rows.Add("W1", "/w1");
-        StringWriter writer = new StringWriter();
-        delta.WriteXml(writer, XmlWriteMode.WriteSchema);
         int errorCount;
-        Assert.Equal(DBNull.Value, label.AS_ApplyUpdates("programas", writer.ToString(), 0, out errorCount, ref owner));
+        Assert.Equal(DBNull.Value, label.AS_ApplyUpdates("programas", Delta("W1", "/w1"), 0, out errorCount, ref owner));
         Assert.Equal(0, errorCount);
         Assert.Equal("/w1", Sql("SELECT ruta FROM programas WHERE codigo = ?", "W1").Rows[0]["ruta"]);
         object parameters = "W1";
@@ -208,12 +216,7 @@ public class KGnLabelTests : IDisposable
         object parameters = DBNull.Value;
         Assert.NotNull(label.AS_GetRecords("usuarios", -1, out count, 0, "", ref parameters, ref owner));
         RestartServer();
-        DataTable delta = new DataTable("programas");
-        delta.Columns.Add("codigo");
-        delta.Rows.Add("R11");
-        StringWriter writer = new StringWriter();
-        delta.WriteXml(writer, XmlWriteMode.WriteSchema);
-        Assert.Equal(DBNull.Value, label.AS_ApplyUpdates("programas", writer.ToString(), 0, out count, ref owner));
+        Assert.Equal(DBNull.Value, label.AS_ApplyUpdates("programas", Delta("R11", "/r11"), 0, out count, ref owner));
     }
 
     [Fact]
