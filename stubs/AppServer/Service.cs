@@ -74,6 +74,11 @@ namespace AppServer
 
         static DataTable Columns(string provider) => Rows(Command("SELECT * FROM " + Quoted(provider) + " LIMIT 0").ExecuteReader());
 
+        /// <summary>
+        /// The provider's rows, filtered on its first column by the condition that follows.
+        /// </summary>
+        static string ByFirstColumn(string provider) => "SELECT * FROM " + Quoted(provider) + " WHERE " + Quoted(Columns(provider).Columns[0].ColumnName);
+
         void Session()
         {
             if (usuario == null)
@@ -207,13 +212,13 @@ namespace AppServer
         public object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData)
         {
             Session();
-            return Packet(Rows(Command("SELECT * FROM " + Quoted(ProviderName) + " WHERE " + Quoted(Columns(ProviderName).Columns[0].ColumnName) + " = ?", Row).ExecuteReader()));
+            return Packet(Rows(Command(ByFirstColumn(ProviderName) + " = ?", Row).ExecuteReader()));
         }
 
         public object AS_DataRequest(string ProviderName, object[] Data)
         {
             Session();
-            return Packet(Rows(Command("SELECT * FROM " + Quoted(ProviderName) + " WHERE " + Quoted(Columns(ProviderName).Columns[0].ColumnName) + " IN (" + Marks(Data.Length) + ")", Data).ExecuteReader()));
+            return Packet(Rows(Command(ByFirstColumn(ProviderName) + " IN (" + Marks(Data.Length) + ")", Data).ExecuteReader()));
         }
 
         public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)
