@@ -42,8 +42,8 @@ namespace KGnLabelBD
         int GenerarRMT(object pDataIN);
         void AsignaEmpresa(object pDataIN);
         /// <summary>
-        /// This is the only member outside the data-provider set that reconnects and retries on
-        /// communication failures and timeouts.
+        /// This is the only member outside the data-provider set that reconnects on communication
+        /// failures and timeouts. It retries only after a communication failure.
         /// </summary>
         int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError);
 
@@ -167,10 +167,10 @@ namespace KGnLabelBD
             }
             catch (TimeoutException ex)
             {
+                // The server may have applied the delta before the timeout, so it is not sent
+                // again: the session is renewed and the timeout is reported.
                 InicializaServer();
-                object data = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (data == null) return DBNull.Value;
-                else return data;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
             }
             catch (Exception theE)
             {
@@ -624,12 +624,10 @@ namespace KGnLabelBD
 
             catch (TimeoutException ex)
             {
+                // The server may have run the SQL before the timeout, so it is not run again: the
+                // session is renewed and the timeout is reported.
                 InicializaServer();
-                object[] dataIN = (object[])pDataIN;
-                object[] dataOUT;
-                Int32 data = com.EjecutarSQL(dataIN, out dataOUT, out pStError);
-                pDataOUT = dataOUT;
-                return data;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

@@ -3,17 +3,20 @@ using System.Data;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using System.Threading;
 using KGnLabelBD;
+using Mono.Data.Sqlite;
 using Xunit;
 
 // Drives KGnLabel as its COM caller does, against the application server's stand-in hosted here.
 public class KGnLabelTests : IDisposable
 {
     static readonly int Port = FreePort();
-    static ServiceHost host = AppServer.Service.Start(Port, ":memory:");
+    static readonly string Database = Path.GetTempFileName();
+    static ServiceHost host = AppServer.Service.Start(Port, Database);
     const string IdleText = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
     readonly KGnLabel label = new KGnLabel();
     object owner;
@@ -47,7 +50,7 @@ public class KGnLabelTests : IDisposable
     static void RestartServer()
     {
         host.Close();
-        host = AppServer.Service.Start(Port, ":memory:");
+        host = AppServer.Service.Start(Port, Database);
     }
 
     int Login(string clave = "admin")
@@ -76,6 +79,18 @@ public class KGnLabelTests : IDisposable
         StringWriter writer = new StringWriter();
         delta.WriteXml(writer, XmlWriteMode.WriteSchema);
         return writer.ToString();
+    }
+
+    /// <summary>
+    /// Locks the database from outside the server and gives the label's channel half a second,
+    /// so that its next write times out while the server waits; disposing the lock lets it write.
+    /// </summary>
+    SqliteTransaction TimeOutNextWrite()
+    {
+        SqliteConnection other = new SqliteConnection("Data Source=" + Database);
+        other.Open();
+        ((IContextChannel)typeof(KGnLabel).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(label)).OperationTimeout = TimeSpan.FromMilliseconds(500);
+        return other.BeginTransaction();
     }
 
     DataTable Sql(params object[] sqlAndValues)
@@ -134,6 +149,12 @@ public class KGnLabelTests : IDisposable
         object parameters = "W1";
         label.AS_Execute("programas", "DELETE FROM programas WHERE codigo = ?", ref parameters, ref owner);
         Assert.Equal(0, Sql("SELECT ruta FROM programas WHERE codigo = ?", "W1").Rows.Count);
+        parameters = "";
+        label.AS_Execute("rutas", "CREATE TABLE rutas (codigo TEXT, ruta TEXT)", ref parameters, ref owner);
+        using (TimeOutNextWrite())
+            Assert.Equal("System.TimeoutException" + IdleText, Assert.Throws<COMException>(() => label.AS_ApplyUpdates("rutas", Delta("T2", "/t2"), 0, out errorCount, ref owner)).Message);
+        Thread.Sleep(500);
+        Assert.Equal(1, Sql("SELECT ruta FROM rutas").Rows.Count);
     }
 
     [Fact]
@@ -203,19 +224,28 @@ public class KGnLabelTests : IDisposable
         string error;
         Assert.Equal(1, label.EjecutarSQL(new object[] { "SELEC 1" }, out dataOUT, out error));
         Assert.Contains("syntax error", error);
+        using (TimeOutNextWrite())
+            Assert.Equal("System.TimeoutException  " + IdleText, Assert.Throws<COMException>(() => label.EjecutarSQL(new object[] { "INSERT INTO bitacora (datos) VALUES (?)", "T1" }, out dataOUT, out error)).Message);
+        Thread.Sleep(500);
+        Assert.Equal(1, Sql("SELECT datos FROM bitacora WHERE datos = ?", "T1").Rows.Count);
     }
 
     [Fact]
-    public void EjecutarSQLGetRecordsAndApplyUpdatesReconnectAndRetry()
+    public void EjecutarSQLGetRecordsAndApplyUpdatesReconnect()
     {
         Login();
         RestartServer();
+        object dataOUT;
+        string error;
+        // Under Mono a dropped session shows as a timeout, which only AS_GetRecords retries.
+        Assert.Throws<COMException>(() => label.EjecutarSQL(new object[] { "SELECT 1" }, out dataOUT, out error));
         Assert.Equal(1, Sql("SELECT 1 AS uno").Rows.Count);
         RestartServer();
         int count;
         object parameters = DBNull.Value;
         Assert.NotNull(label.AS_GetRecords("usuarios", -1, out count, 0, "", ref parameters, ref owner));
         RestartServer();
+        Assert.Throws<COMException>(() => label.AS_ApplyUpdates("programas", Delta("R11", "/r11"), 0, out count, ref owner));
         Assert.Equal(DBNull.Value, label.AS_ApplyUpdates("programas", Delta("R11", "/r11"), 0, out count, ref owner));
     }
 
