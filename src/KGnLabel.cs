@@ -130,8 +130,10 @@ namespace KGnLabelBD
             g_valueA = valueA;
             g_valueB = valueB;
 
-            // This replaces the current channel without closing it. Every later call, including
-            // the retries, goes through the new one.
+            // The current channel is aborted, as it may be faulted or its session gone, and
+            // replaced. Every later call, including the retries, goes through the new one.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new KactusDiscovery.ServiceWrapper<KGnLabelBD.ServiceReference.IKGnLabelWCF>(valueA, valueB).Channel;
 
         }
