@@ -108,15 +108,11 @@ namespace KGnLabelBD
         /// </summary>
         private void InicializaServer()
         {
-            Int32 lInt32;
-
             Set_Appserver( g_valueA,  g_valueB);
 
             // Returns 1 for a failed login. Any other value is treated as success, including the 0
             // that ProgramLogin returns when the transport itself fails.
-            lInt32 = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
-
-            if (lInt32 == 1)
+            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 // The server's error text is passed to the COM caller unchanged.
                 throw new System.Runtime.InteropServices.COMException(g_Txterror);
