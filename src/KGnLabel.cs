@@ -544,8 +544,7 @@ namespace KGnLabelBD
             {
                 // The report request must arrive as an object[].
                 object[] data = (object[])pDataIN;
-                Int32 pData = com.GenerarRMT(data);
-                return pData;
+                return com.GenerarRMT(data);
             }
             catch (FaultException ex)
             {
