@@ -170,11 +170,11 @@ namespace KGnLabelBD
                 InicializaServer();
                 throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + Message);
             }
-            catch (Exception theE)
+            catch (Exception ex)
             {
                 // The type name is prefixed so the COM caller can tell the failure kind from the
                 // text alone.
-                throw new System.Runtime.InteropServices.COMException(theE.GetType().FullName + theE.Message);
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + ex.Message);
             }
         }
 
