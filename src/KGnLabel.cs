@@ -138,7 +138,7 @@ namespace KGnLabelBD
         {
         }
 
-        #region IIgAppServer Members
+        #region IAppServer Members
 
 
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
