@@ -21,6 +21,7 @@ namespace KGnLabelBD
         /// <summary>
         /// This must run before any other member. It also defines the endpoint that reconnects
         /// reuse.
+        /// valueA is the application server's host and valueB its port.
         /// </summary>
         void Set_Appserver(string valueA, string valueB);
 
@@ -97,8 +98,8 @@ namespace KGnLabelBD
         Object g_data_out;
         String g_Txterror;
 
-        String g_valueA="";
-        String g_valueB="";
+        String g_host="";
+        String g_port="";
 
         /// <summary>
         /// Rebuilds the channel from the last endpoint values and replays the last login payload.
@@ -108,7 +109,7 @@ namespace KGnLabelBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver( g_valueA,  g_valueB);
+            Set_Appserver( g_host,  g_port);
 
             // Returns 1 for a failed login. Any other value is treated as success, including the 0
             // that ProgramLogin returns when the transport itself fails.
@@ -123,8 +124,8 @@ namespace KGnLabelBD
         {
             // These are kept so InicializaServer can reconnect to the same endpoint without the
             // COM caller's help.
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = valueA;
+            g_port = valueB;
 
             // The current channel is aborted, as it may be faulted or its session gone, and
             // replaced. Every later call, including the retries, goes through the new one.
